@@ -6,7 +6,6 @@ using System.Threading;
 using Acme.Wattle.Caching.Interfaces;
 using Acme.Wattle.Common.Interfaces;
 using Acme.Wattle.DomainObjects.Interfaces;
-using Acme.Wattle.Infrastructures;
 using Acme.Wattle.Infrastructures.Interfaces.Monitors;
 using Acme.Wattle.Infrastructures.Monitors;
 using Acme.Wattle.Utils;

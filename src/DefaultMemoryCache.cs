@@ -1,3 +1,5 @@
+using Acme.Wattle.DomainObjects.Interfaces;
+
 namespace Acme.Wattle.Caching;
 
 /// <summary>
@@ -6,5 +8,14 @@ namespace Acme.Wattle.Caching;
 public class DefaultMemoryCache<TObject, TIdentity> : BaseMemoryCache<MemoryCacheObject<TObject, TIdentity>, TIdentity>
 	where TObject : class
 {
+	//
+	// ▶ Конструкторы
+	//
+	public DefaultMemoryCache(IEntryPointContext entryPointContext, MemoryCacheSettings settings,
+	                          string name, string? description = null, Guid? id = null)
+		: base(entryPointContext.TimeService, settings, id ?? Guid.NewGuid(), name, description ?? string.Empty, entryPointContext.ExceptionPolicy)
+	{
+	}
+
 	protected override TIdentity DoGetIdentity(MemoryCacheObject<TObject, TIdentity> instance) => instance.Identity;
 }

@@ -12,4 +12,10 @@ public partial class DefaultMemoryCacheSlim<TObject, TIdentity> : BaseMemoryCach
 		: this(entryPointContext.TimeService, entryPointContext.ExceptionPolicy, settings, name, description, id)
 	{
 	}
+
+	public DefaultMemoryCacheSlim(ITimeService timeService, IExceptionPolicy exceptionPolicy, MemoryCacheSettings settings,
+	                              string name, string? description = null, Guid? id = null)
+		: base(timeService, settings, id ?? Guid.NewGuid(), name, description ?? string.Empty, exceptionPolicy)
+	{
+	}
 }
