@@ -1,4 +1,3 @@
-using Acme.Wattle.Infrastructures.Monitors;
 using Values = Acme.Wattle.Infrastructures.Monitors.WellknownSnapShotInfrastructureMonitorValues.BaseMemoryCache;
 
 namespace Acme.Wattle.Caching.Tests;
