@@ -379,7 +379,9 @@ public abstract class BaseMemoryCacheWithUpdatePolicy<TObject, TIdentity> : IMem
 	/// Replaced means a newer entry overwrote the key, so the key must not turn suspect, or every
 	/// update would hide it. Removed comes from explicit removals, which set or skip the suspect
 	/// mark themselves. Every other reason, including capacity compaction, is counted as expired
-	/// and makes the identity suspect.
+	/// and makes the identity suspect, unless a newer entry is being or has been written: the
+	/// lookup in DoAdd evicts an expired entry and writes the new one, and this callback runs
+	/// later on another thread.
 	/// </summary>
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
 	private void DoRemovedCallback(object identity, object? value, EvictionReason reason, object? state)
@@ -392,7 +394,13 @@ public abstract class BaseMemoryCacheWithUpdatePolicy<TObject, TIdentity> : IMem
 		if (reason != EvictionReason.Removed)
 		{
 			m_memoryCacheInfrastructureMonitor.IncrementCountRemovedAsExpired();
-			DoAddSuspectIdentity((TIdentity)identity);
+			using (var objLock = m_locksPool!.GetLock((TIdentity)identity))
+			{
+				if (objLock.TryEnter() && !m_memoryCache!.TryGetValue(identity, out _))
+				{
+					DoAddSuspectIdentity((TIdentity)identity);
+				}
+			}
 		}
 	}
 

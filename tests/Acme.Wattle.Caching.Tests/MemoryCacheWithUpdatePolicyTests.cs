@@ -54,6 +54,21 @@ public class MemoryCacheWithUpdatePolicyTests
 	}
 
 	[Fact]
+	public void AddOverAnUnscannedExpiredEntryKeepsTheNewOne()
+	{
+		using var cache = new TextCache(m_context, TestContext.Enabled(s => s.ExpirationTimeout.Value = TimeSpan.FromMinutes(1)), m_locks);
+		cache.Add("k", "one");
+		m_context.Time.Advance(TimeSpan.FromMinutes(2));
+		cache.Add("k", "two");
+
+		Assert.True(TestContext.Poll(() => cache.InfrastructureMonitor.GetSnapShot().CountRemovedAsExpired == 1));
+		Thread.Sleep(100);
+		Assert.True(cache.TryGet("k", out var found));
+		Assert.Equal("two", found);
+		Assert.Equal(0, cache.InfrastructureMonitor.GetSnapShot().CountSuspectIdentities);
+	}
+
+	[Fact]
 	public void BusyLockDropsTheEntryAndLeavesTheIdentitySuspect()
 	{
 		using var cache = new TextCache(m_context, TestContext.Enabled(), m_locks);
