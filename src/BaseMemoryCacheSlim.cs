@@ -40,7 +40,7 @@ public abstract class BaseMemoryCacheSlim<TObject, TIdentity> : IMemoryCacheSlim
     ///     Protected Constructor
     /// </summary>
     /// <param name="timeService">TimeService</param>
-    /// <param name="settings">Setitings</param>
+    /// <param name="settings">Settings</param>
     /// <param name="id">Identifier of the cache instance itself</param>
     /// <param name="name">Name of the cache instance</param>
     /// <param name="description">Description of the cache instance</param>
@@ -140,7 +140,7 @@ public abstract class BaseMemoryCacheSlim<TObject, TIdentity> : IMemoryCacheSlim
     }
 
     /// <summary>
-    ///     Information if cachee is enabled
+    ///     Information if cache is enabled
     /// </summary>
     public bool Enabled
     {

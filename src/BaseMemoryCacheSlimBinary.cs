@@ -21,7 +21,7 @@ public abstract  class BaseMemoryCacheSlimBinary<TObject, TIdentity>
    : IMemoryCacheSlim<TObject, TIdentity>
    where TObject : class
 {
-   #region [ INfrastructureMonitorMemoryCache                                  ]
+   #region [ InfrastructureMonitorMemoryCache                                   ]
    public IInfrastructureMonitorMemoryCache InfrastructureMonitor { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => m_memoryCacheInfrastructureMonitor;}
 
    protected class SnapShotInfrastructureMonitorMemoryCache: BaseSnapShotInfrastructureMonitor, ISnapShotInfrastructureMonitorMemoryCache
@@ -157,14 +157,13 @@ public abstract  class BaseMemoryCacheSlimBinary<TObject, TIdentity>
          string         settings = MemoryCacheSettings.GetSettingsDescription(m_owner.m_memoryCache, m_owner.m_memoryCacheOptions, m_owner.m_foundBehavior, m_owner.m_expirationTimeoutMode, m_owner.m_expirationTimeout, m_owner.m_memoryCacheSettings);
          long   countActiveStartScanForExpiredItems = 0;
          // Only the active-expiry cache counts its scans, so the plain cache reports 0.
-         if ((m_owner.m_memoryCache is MemoryCacheActive memoryCacheActive))
+         if (m_owner.m_memoryCache is MemoryCacheActive memoryCacheActive)
          {
             countActiveStartScanForExpiredItems         = memoryCacheActive.CountStartScanForExpiredItems;
          }
          // Counters are read one at a time while other threads may increment them. Because
          // CountFind is incremented first, CountFound + CountNotFound can briefly lag behind it.
-         SnapShotInfrastructureMonitorMemoryCache.SnapShotValues values = new SnapShotInfrastructureMonitorMemoryCache.SnapShotValues(now, uptime, m_owner.m_memoryCache?.Count??0, m_countRemove, m_countFind, m_countFound, m_countNotFound, m_countAdd, m_countAdded, m_countNotAdded, m_owner.m_memoryCache!=null, m_countRemovedAsExpired, settings, countActiveStartScanForExpiredItems, m_owner.m_memoryCacheSettings.ActiveExpired.Value);
-         return values;
+         return new SnapShotInfrastructureMonitorMemoryCache.SnapShotValues(now, uptime, m_owner.m_memoryCache?.Count??0, m_countRemove, m_countFind, m_countFound, m_countNotFound, m_countAdd, m_countAdded, m_countNotAdded, m_owner.m_memoryCache!=null, m_countRemovedAsExpired, settings, countActiveStartScanForExpiredItems, m_owner.m_memoryCacheSettings.ActiveExpired.Value);
       }
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
       protected override ISnapShotInfrastructureMonitor DoGetSnapShot()

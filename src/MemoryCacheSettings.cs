@@ -52,7 +52,7 @@ public class MemoryCacheSettings : ICloneable
 		PollingInterval    = new(DefaultPollingInterval, "Минимальный временной интервал между последовательными проверками для элементов с истекшим сроком действия");
 		// Null means no size limit. GetSettingsDescription then reports "no restrictions" when
 		// SizeLimit has no value.
-		MaxItems           = new((long?)null, "Максимальный размер кэша");
+		MaxItems           = new(null, "Максимальный размер кэша");
 		// 100 % fill is the default. The summary derives fill as 100 − 100·CompactionPercentage,
 		// so a CompactionPercentage of 0.25 is shown as 75 %.
 		FillFactor         = new(100, "Величина заполненности кэша в процентах (значения от 0 до 100) при превышении максимального размера");
